@@ -1,6 +1,5 @@
 using System.Collections;
 using System.Collections.Generic;
-using LANNOLOR.MHydro.CatchmentDelineation.BusinessLogic;
 using LANNOLOR.Solutions.GISManager.Common;
 using System;
 using System.Windows.Forms;
