@@ -471,9 +471,9 @@ namespace LANNOLOR.MHydro.CatchmentDelineation.Data
         #endregion
 
         /// <summary>
-        /// Gives back the stored pixel if there is one. A flat cell that is not yet stored is
-        /// traced to its outlet, stored and then returned. Otherwise the result is null. The lookup
-        /// therefore adds entries as a side effect.
+        /// Gives back the stored pixel if there is one. A flat cell that is not stored is traced to
+        /// its outlet and returned without being stored, as it belongs to no lake in m_LakesHash.
+        /// Otherwise the result is null.
         /// </summary>
         public LakePixel GetLakePixel(int ix, int iy)
         {
@@ -487,17 +487,11 @@ namespace LANNOLOR.MHydro.CatchmentDelineation.Data
             {
                 int ixOutlet, iyOutlet;
                 GetOutlet(ix, iy, out ixOutlet, out iyOutlet);
-                // This check is always true here, because the first branch already returned for
-                // stored cells. The Add cannot collide.
-                if (!m_AllLakesPixelHash.Contains(index))
-                {
-                    LakePixel lpix = new LakePixel(ix, iy);
-                    lpix.Z = m_elevationRaster.GetZValue(ix, iy);
-                    lpix.outletPixel = new Pixel(ixOutlet, iyOutlet);
-                    lpix.outletPixel.Z = lpix.Z;
-                    m_AllLakesPixelHash.Add(index, lpix);
-                }
-                return m_AllLakesPixelHash[index] as LakePixel;
+                LakePixel lpix = new LakePixel(ix, iy);
+                lpix.Z = m_elevationRaster.GetZValue(ix, iy);
+                lpix.outletPixel = new Pixel(ixOutlet, iyOutlet);
+                lpix.outletPixel.Z = lpix.Z;
+                return lpix;
             }
             return null;
         }
@@ -780,7 +774,7 @@ namespace LANNOLOR.MHydro.CatchmentDelineation.Data
                         int xPrim, yPrim;
                         DirectionRaster.GoInDirection(ix, iy, dir, out xPrim, out yPrim);
                         int indexPrim = xPrim + (yPrim*m_nx);
-                        if (lake.ContainsKey(indexPrim))
+                        if (IsInside(xPrim, yPrim) && lake.ContainsKey(indexPrim))
                         {
                             if (!traversed.Contains(indexPrim))
                             {
@@ -898,11 +892,6 @@ namespace LANNOLOR.MHydro.CatchmentDelineation.Data
             else if (_IsFlat(ix, iy))
             {
                 _TraceToOutlet(ix, iy, out ixOutlet, out iyOutlet);
-                LakePixel lp = new LakePixel(ix, iy);
-                lp.Z = m_elevationRaster.GetZValue(ix, iy);
-                lp.outletPixel = new Pixel(ixOutlet, iyOutlet);
-                lp.outletPixel.Z = lp.Z;
-                m_AllLakesPixelHash.Add(index, lp);
             }
             else
             {
@@ -913,9 +902,8 @@ namespace LANNOLOR.MHydro.CatchmentDelineation.Data
         }
 
         // This isn't the popular way of determining the outlet. This info is already stored in the 
-        // lake pixels for each lake. When GetOutlet detects an new lake it stores the lake traced 
-        // in that information. When the outlet of a lake is known it returns immediately. When it 
-        // doesn't know the outlet it traces all the way but saves the traced outlet to the lake traced.
+        // lake pixels for each lake. When the outlet of a lake is known GetOutlet returns immediately.
+        // For a flat cell of no lake it traces all the way, and stores nothing.
         private void _TraceToOutlet(int ix, int iy, out int ixOutlet, out int iyOutlet)
         {
             DirectionRaster.directionEnum dir = m_directionRaster.GetDirection(ix, iy);
@@ -1285,7 +1273,8 @@ namespace LANNOLOR.MHydro.CatchmentDelineation.Data
                         DirectionRaster.GoInDirection(outletTest1.FloorX, outletTest1.FloorY, stepestdescentDirectionOut1,
                                                       out xOutside, out yOutside);
                         //For now we check if we are actually in a lake first
-                        if (IsLake(xOutside, yOutside))
+                        // (a flat cell of no lake is not stored and has no lake to merge with)
+                        if (IsLake(xOutside, yOutside) && m_AllLakesPixelHash.Contains(xOutside + (yOutside*m_nx)))
                         {
                             // If the outlet of the other lake is at the same level - and is not allready in this group of lakes
                             LakePixel lakeTestPixel2 = GetLakePixel(xOutside, yOutside);
