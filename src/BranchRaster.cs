@@ -112,10 +112,11 @@ namespace LANNOLOR.MHydro.CatchmentDelineation.Data
           double ieps = 0.00001;
           double dytodx = (ye - ys) / (xe - xs);
 
-          // One sample per column, at its left edge, along the segment line.
+          // One sample per column, at its left edge or at the segment's start if that lies inside
+          // the column, along the segment line.
           for (int ix = (int)Math.Floor(xs); ix <= (int)Math.Floor(xe); ix++)
           {
-            double xt = ix + ieps;
+            double xt = Math.Max(ix, xs) + ieps;
             double y0 = ys + dytodx * (xt - xs);
             int ix0 = (int)Math.Floor(xt);
             int iy0 = (int)Math.Floor(y0);
@@ -141,10 +142,10 @@ namespace LANNOLOR.MHydro.CatchmentDelineation.Data
           }
 
           // A second pass, one sample per row, catches cells the column pass misses on steep
-          // segments.
+          // segments. The first row is sampled at the segment's lower end, as the first column.
           for (int iy = (int)ymin; iy <= (int)ymax; iy++)
           {
-            double yt = iy + ieps;
+            double yt = Math.Max(iy, Math.Min(ys, ye)) + ieps;
             double x0 = (yt - ys) / dytodx + xs;
             int ix0 = (int)Math.Floor(x0);
             int iy0 = (int)Math.Floor(yt);

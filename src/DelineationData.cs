@@ -109,9 +109,8 @@ namespace LANNOLOR.MHydro.CatchmentDelineation.Data
             if (!di.Exists)
                 di.Create();
 
-            // OpenWrite does not truncate, so writing a shorter payload over a longer existing
-            // file leaves old bytes after the end marker.
-            using (System.IO.FileStream fs = System.IO.File.OpenWrite(preprocessedDelineationDataFile))
+            // Create truncates an existing file, so it holds exactly what is written.
+            using (System.IO.FileStream fs = System.IO.File.Create(preprocessedDelineationDataFile))
             {
                 this.SavePreprocessedDelineationData(fs);
             }

@@ -345,9 +345,9 @@ namespace LANNOLOR.MHydro.CatchmentDelineation.Data
                     NewArr[ix + iy * Newnx] = this.m_Arr[gridix + (gridiy * m_nx)];
                 }
             }
-            // The new raster's origin is the requested lowerLeft point, not the corner of the
-            // first copied cell. The two can differ by up to a cell, and more after clamping.
-            return new ElevationRaster(lowerLeft, Newnx, Newny, dx, dy, Rotation, DelVal, NewArr);
+            // The new raster's origin is the corner of the first copied cell, so both grids give the
+            // same value at every map point that the new one covers.
+            return new ElevationRaster(PixelCoordToMapPoint((double)ixMin, (double)iyMin), Newnx, Newny, dx, dy, Rotation, DelVal, NewArr);
         }
 
         /// <summary>

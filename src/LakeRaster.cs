@@ -525,7 +525,7 @@ namespace LANNOLOR.MHydro.CatchmentDelineation.Data
             const int progressUpdate = 200;
             // Progress is reported about every countMax/200 minima, and at least every one. For
             // example, 1000 minima gives a step of 5, with reports at 1, 6, 11 and so on, because
-            // the test is countIndex % 5 == 1.
+            // the test is (countIndex - 1) % 5 == 0; a step of 1 reports every minimum.
             int noOfProgressLessThanNOndition = countMax/progressUpdate;
             if (noOfProgressLessThanNOndition == 0)
             {
@@ -549,9 +549,7 @@ namespace LANNOLOR.MHydro.CatchmentDelineation.Data
             foreach (Pixel pixel in localMinCollection)
             {
                 countIndex++;
-                // When the step is 1, countIndex % 1 is never 1. In that case no per-minimum
-                // report is sent and cancel is not checked in this loop.
-                if (countIndex%noOfProgressLessThanNOndition == 1)
+                if ((countIndex - 1)%noOfProgressLessThanNOndition == 0)
                 {
                     ei = new DelineationEventInfo();
                     ei.ProgressBar_Message = String.Format("Preprocessing local depression no {0} of {1}", countIndex,
