@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using LANNOLOR.MHydro.CatchmentDelineation.Data;
 using LANNOLOR.Solutions.GISManager.Common;
 using Xunit;
 
@@ -9,33 +8,54 @@ namespace LANNOLOR.MHydro.CatchmentDelineation.Data.Tests
 {
   public class LakeRasterTests
   {
-    /// <summary>
-    /// Rows are given from the north row down, values from west to east.
-    /// </summary>
-    internal static DelineationData FromRows(string rows)
+    [Fact]
+    public void CreateLakesFindsTheDepressionItsLevelAndItsOutlet()
     {
-      float[][] r = rows.Split(';').Select(row => row.Split(',').Select(float.Parse).ToArray()).ToArray();
-      int nx = r[0].Length, ny = r.Length;
-      float[] z = new float[nx * ny];
-      for (int iy = 0; iy < ny; iy++)
-        for (int ix = 0; ix < nx; ix++)
-          z[ix + iy * nx] = r[ny - 1 - iy][ix];
-      return new DelineationData(new ElevationRaster(new Point(0, 0), nx, ny, 10, 10, 0, -9999, z));
+      DelineationData data = Grids.FromRows(Grids.Valley);
+      List<string> messages = new List<string>();
+      data.PreProcessEvent += info => messages.Add(info.ProgressBar_Message);
+      data.CreateDerivedRaster(DelineationData.DerivedRasterTypeEnum.LAKE);
+      LakeRaster lakes = data.LakeRaster;
+
+      Assert.True(lakes.IsLake(3, 2));
+      Assert.False(lakes.IsLake(1, 2));
+      Assert.Equal(12f, lakes.GetLakeLevel(3, 2));
+      int x, y;
+      lakes.GetOutlet(3, 2, out x, out y);
+      Assert.Equal(new[] { 2, 2 }, new[] { x, y });
+      Assert.True(lakes.IsOutlet(2, 2));
+      Assert.False(lakes.IsOutlet(3, 2));
+      Assert.Equal(DirectionRaster.directionEnum.WEST, lakes.GetStepestDescentDirectionOutOfLake(2, 2));
+      lakes.GetOutOfLakeRecursive(3, 2, out x, out y);
+      Assert.Equal(new[] { 1, 2 }, new[] { x, y });
+      Grids.AssertEveryPathLeavesTheGrid(data.DirectionRaster);
+      // Two minima, the edge cell and the depression, each reported with a step of 1.
+      Assert.Contains("Preprocessing local depression no 1 of 2", messages);
+      Assert.Contains("Preprocessing local depression no 2 of 2", messages);
     }
 
-    internal static void AssertEveryPathLeavesTheGrid(DirectionRaster directions)
+    [Fact]
+    public void ProgressIsReportedEveryStepOfMinima()
     {
-      for (int ix = 0; ix < directions.nx; ix++)
-        for (int iy = 0; iy < directions.ny; iy++)
-        {
-          HashSet<int> visited = new HashSet<int>();
-          int x = ix, y = iy;
-          while (!directions.IsAtBoundary(x, y))
-          {
-            Assert.True(visited.Add(x + y * directions.nx), string.Format("path from ({0}, {1}) loops", ix, iy));
-            Assert.True(DirectionRaster.IsCompassDirection(directions.GoStepestDescent(x, y, out x, out y)), string.Format("path from ({0}, {1}) stops inside", ix, iy));
-          }
-        }
+      // 34 x 34 single-cell pits, each lower than all other cells: 1156 minima give a step of 5.
+      const int n = 70;
+      float[] z = new float[n * n];
+      for (int i = 0; i < z.Length; i++)
+        z[i] = (i % n) % 2 == 1 && (i / n) % 2 == 1 && i % n < n - 2 && i / n < n - 2 ? i : i + 10000;
+      DelineationData data = new DelineationData(new ElevationRaster(new Point(0, 0), n, n, 1, 1, 0, -9999, z));
+      List<string> messages = new List<string>();
+      data.PreProcessEvent += info => { if (info.ProgressBar_Message.StartsWith("Preprocessing local depression no")) messages.Add(info.ProgressBar_Message); };
+      data.CreateDerivedRaster(DelineationData.DerivedRasterTypeEnum.LAKE);
+      Assert.Equal(new[] { "no 1 of 1156", "no 6 of 1156", "no 11 of 1156" }, messages.Take(3).Select(m => m.Substring(31)));
+      Assert.Equal(232, messages.Count);
+    }
+
+    [Fact]
+    public void CancelInAProgressHandlerStopsCreateLakes()
+    {
+      DelineationData data = Grids.FromRows(Grids.Valley);
+      data.PreProcessEvent += info => info.cancelOperation = true;
+      Assert.Throws<CanceledByUserException>(() => data.CreateDerivedRaster(DelineationData.DerivedRasterTypeEnum.LAKE));
     }
 
     [Theory]
@@ -44,9 +64,29 @@ namespace LANNOLOR.MHydro.CatchmentDelineation.Data.Tests
     [InlineData("4,5,5,5,5,7,6;5,5,4,6,5,7,6;3,4,5,6,5,6,7;5,4,4,6,6,5,6;5,5,4,5,5,5,7;4,5,5,4,5,6,8;3,5,6,6,5,5,8")]
     public void CreateLakesOnGridsWithTiesLeavesNoPathInside(string rows)
     {
-      DelineationData data = FromRows(rows);
+      DelineationData data = Grids.FromRows(rows);
       data.CreateDerivedRaster(DelineationData.DerivedRasterTypeEnum.LAKE);
-      AssertEveryPathLeavesTheGrid(data.DirectionRaster);
+      Grids.AssertEveryPathLeavesTheGrid(data.DirectionRaster);
+    }
+
+    [Fact]
+    public void FillRaisesTheDepressionToItsPourHeight()
+    {
+      DelineationData data = Grids.FromRows(Grids.Valley);
+      data.CreateDerivedRaster(DelineationData.DerivedRasterTypeEnum.LAKE, true);
+      Assert.Equal(12f, data.ElevationRaster.GetZValue(3, 2));
+      Assert.Equal(16f, data.ElevationRaster.GetZValue(4, 3));
+      Assert.Empty(data.DirectionRaster.LocalMinCollection);
+      Grids.AssertEveryPathLeavesTheGrid(data.DirectionRaster);
+    }
+
+    [Fact]
+    public void VertexPointsFollowThePathThroughTheLake()
+    {
+      DelineationData data = Grids.FromRows(Grids.Valley);
+      data.CreateDerivedRaster(DelineationData.DerivedRasterTypeEnum.LAKE);
+      IEnumerable<double[]> points = data.LakeRaster.GoStepestDescentVertexPointsToLocalMin(4, 2).Select(p => new[] { p.X, p.Y });
+      Assert.Equal(new[] { new double[] { 45, 25 }, new double[] { 35, 25 }, new double[] { 25, 25 }, new double[] { 15, 25 }, new double[] { 5, 25 } }, points);
     }
   }
 }
