@@ -805,7 +805,8 @@ namespace LANNOLOR.MHydro.CatchmentDelineation.Data
 
         /// <summary>
         /// Cells outside the grid, or a grid not yet sized (-1), are never lakes. A stored lake
-        /// pixel is always a lake. Any other cell counts as a lake when it is flat.
+        /// pixel is always a lake. Any other cell counts as a lake when it is flat and has no lower
+        /// neighbour.
         /// </summary>
         public bool IsLake(int ix, int iy)
         {
@@ -831,7 +832,7 @@ namespace LANNOLOR.MHydro.CatchmentDelineation.Data
                 return true;
             }
             // Its not in the existing list, use one of the lake criterias ...
-            return _IsFlat(ix, iy);
+            return _IsFlat(ix, iy) && !_HasLowerNeighbor(ix, iy);
         }
 
         // A pixel is flat when at least one of its neighbors has the same value
@@ -851,6 +852,26 @@ namespace LANNOLOR.MHydro.CatchmentDelineation.Data
                         {
                             return true;
                         }
+                    }
+                }
+            }
+            return false;
+        }
+
+        // A pixel has a lower neighbor when a defined neighbor has a smaller value
+        private bool _HasLowerNeighbor(int ix, int iy)
+        {
+            float mainValue = m_elevationRaster.GetZValue(ix, iy);
+            foreach (DirectionRaster.directionEnum dir in DirectionRaster.EightCompassDirections)
+            {
+                int xPrim, yPrim;
+                DirectionRaster.GoInDirection(ix, iy, dir, out xPrim, out yPrim);
+                if (IsInside(xPrim, yPrim))
+                {
+                    float primValue = m_elevationRaster.GetZValue(xPrim, yPrim);
+                    if (primValue != m_elevationRaster.DelVal && primValue < mainValue)
+                    {
+                        return true;
                     }
                 }
             }

@@ -7,10 +7,10 @@ namespace LANNOLOR.MHydro.CatchmentDelineation.Data.Tests
 {
   public class CatchmentRasterTests
   {
-    private static CatchmentRaster ValleyCatchments()
+    private static CatchmentRaster ValleyCatchments(bool useFill = false)
     {
       DelineationData data = Grids.FromRows(Grids.Valley);
-      data.CreateDerivedRaster(DelineationData.DerivedRasterTypeEnum.CATCHMENT);
+      data.CreateDerivedRaster(DelineationData.DerivedRasterTypeEnum.CATCHMENT, useFill);
       return data.CatchmentRaster;
     }
 
@@ -37,15 +37,17 @@ namespace LANNOLOR.MHydro.CatchmentDelineation.Data.Tests
       Assert.False(catchments.AddCatchmentFromDownstreamPixel(true, 6, 2, out outsideNo));
     }
 
-    [Fact]
-    public void AnOutletInALakeMovesToTheLakeOutlet()
+    [Theory]
+    [InlineData(false, 18)]
+    [InlineData(true, 14)]
+    public void AnOutletInALakeMovesToTheLakeOutlet(bool useFill, int cells)
     {
-      CatchmentRaster catchments = ValleyCatchments();
+      CatchmentRaster catchments = ValleyCatchments(useFill);
       int no;
       catchments.AddCatchmentFromDownstreamPixel(false, 3, 2, out no);
       Pixel outlet = catchments.GetOutletPixelByCatchmentNo(no);
       Assert.Equal(new[] { 2, 2 }, new[] { outlet.FloorX, outlet.FloorY });
-      Assert.Equal(18, catchments.GetPixelsByCatchmentNo(no).Count);
+      Assert.Equal(cells, catchments.GetPixelsByCatchmentNo(no).Count);
     }
 
     [Fact]

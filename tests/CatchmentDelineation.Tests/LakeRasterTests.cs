@@ -62,6 +62,8 @@ namespace LANNOLOR.MHydro.CatchmentDelineation.Data.Tests
     [InlineData("4,5,5,6,5;4,5,5,4,6;5,5,5,4,5;4,4,4,6,6;5,4,6,4,5")]
     [InlineData("4,5,5,6,6,7;4,5,4,4,5,7;4,4,5,6,6,7;5,3,5,5,6,6;4,5,5,6,7,6;4,3,5,6,7,5")]
     [InlineData("4,5,5,5,5,7,6;5,5,4,6,5,7,6;3,4,5,6,5,6,7;5,4,4,6,6,5,6;5,5,4,5,5,5,7;4,5,5,4,5,6,8;3,5,6,6,5,5,8")]
+    [InlineData("3,5,7,7,7;6,4,3,4,7;5,4,6,4,5;7,4,5,3,3;5,6,6,3,4")]
+    [InlineData("8,6,8,5,7,5,8;3,8,5,5,7,5,5;4,7,8,8,5,4,5;3,4,5,8,3,4,8;4,4,4,6,5,6,5;8,4,8,8,3,3,7;6,6,8,7,7,5,6")]
     public void CreateLakesOnGridsWithTiesLeavesNoPathInside(string rows)
     {
       DelineationData data = Grids.FromRows(rows);
