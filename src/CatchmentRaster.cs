@@ -560,15 +560,19 @@ namespace LANNOLOR.MHydro.CatchmentDelineation.Data
             {
                 // Trace the outline in one of the seed points given
                 WellKnownPolygon outline = _TraceCatchmentOutline(seedPixels, usedPixels, catchmentIndx_IndexOneBased);
-                res.Polygons.Add(outline);
+                if (outline != null)
+                {
+                    res.Polygons.Add(outline);
+                }
             }
             return res;
         }
 
         /// <summary>
-        /// Traces one closed boundary by walking anti-clockwise from a seed. Boundary cells are
-        /// recorded in usedPixels so the same outline is not traced twice. Seeds for other outlines
-        /// are pushed onto seedPixels.
+        /// Traces one closed boundary by walking anti-clockwise from a seed. Cells whose east edge
+        /// the trace walks north are recorded in usedPixels; such an edge lies on one outline only,
+        /// so a seed whose start edge is recorded returns null and the same outline is not traced
+        /// twice. Seeds for other outlines are pushed onto seedPixels.
         /// </summary>
         private WellKnownPolygon _TraceCatchmentOutline(Stack<Pixel> seedPixels, Hashtable usedPixels, int catchmentIndx_IndexOneBased)
         {
@@ -585,6 +589,12 @@ namespace LANNOLOR.MHydro.CatchmentDelineation.Data
             while (IsInside(pixelX + 1, pixelY) && GetCatchmentNumber(pixelX + 1, pixelY) == catchmentIndx_IndexOneBased)
             {
                 pixelX = pixelX + 1;
+            }
+
+            // The trace starts on the east edge of this cell, walking north
+            if (usedPixels.Contains(pixelX + pixelY * m_nx))
+            {
+                return null;
             }
 
             // Find and store eight corners 4-pixel in case the catchment outline should start in a hole
@@ -650,9 +660,9 @@ namespace LANNOLOR.MHydro.CatchmentDelineation.Data
                 Point nextVertex = GetCatchmentVertex(currentX, currentY, traceDirection);
                 ring.Points.Add(nextVertex);
 
-                // Mark the second and following catchment pixels as used
+                // Mark the second and following catchment pixels whose east edge is walked north as used
                 int hshKey = currentX + currentY * m_nx;
-                if (!usedPixels.Contains(hshKey))
+                if (traceDirection == DirectionRaster.directionEnum.NORTH && !usedPixels.Contains(hshKey))
                 {
                     usedPixels.Add(currentX + currentY * m_nx, null);
                 }
@@ -663,8 +673,9 @@ namespace LANNOLOR.MHydro.CatchmentDelineation.Data
                     possibleHoleSeedPixels.Add(holeSeedPixel);
                 }
 
-                // The back track setup has returned to the first encountered corner of the catchment pixel which is in the lover right
-                if (firstVertex.X == nextVertex.X && firstVertex.Y == nextVertex.Y)
+                // The back track setup has returned to the first encountered corner of the catchment pixel which is in the lover right.
+                // Where the cell south of it is outside the area, the walk may pass that corner going west first, and turns south there.
+                if (firstVertex.X == nextVertex.X && firstVertex.Y == nextVertex.Y && (traceDirection != DirectionRaster.directionEnum.WEST || (IsInside(pixelX, pixelY - 1) && GetCatchmentNumber(pixelX, pixelY - 1) == catchmentIndx_IndexOneBased)))
                 {
                     continueTracing = false;
                 }

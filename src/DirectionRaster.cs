@@ -113,6 +113,9 @@ namespace LANNOLOR.MHydro.CatchmentDelineation.Data
             m_LocalMinPointCollections = new Collection<Pixel>();
             //Read the array values.
             System.Runtime.Serialization.Formatters.Binary.BinaryFormatter bx = new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter();
+            // The binder restricts deserialization to the types written below; any other type in
+            // the stream throws a SerializationException.
+            bx.Binder = new DirectionDataBinder();
             m_LocalMinPointCollections = (Collection<Pixel>)bx.Deserialize(reader.BaseStream);
             m_arrBitMask = (int[])bx.Deserialize(reader.BaseStream);
         }
@@ -649,14 +652,22 @@ namespace LANNOLOR.MHydro.CatchmentDelineation.Data
 
         private void _TraceUpstream(PixelHash upstreamPixels, int ix, int iy)
         {
-            foreach (DirectionRaster.directionEnum singleDirect in DirectionRaster.EightCompassDirections)
+            // The pixels still to trace are kept on a stack, as a flow path can be far longer than
+            // the call stack allows
+            Stack<Pixel> pixelsToTrace = new Stack<Pixel>();
+            pixelsToTrace.Push(new Pixel(ix, iy));
+            while (pixelsToTrace.Count > 0)
             {
-                int jx, jy;
-
-                if (this.DoesNeighborPointsToMe(ix, iy, singleDirect, out jx, out jy))
+                Pixel pixel = pixelsToTrace.Pop();
+                foreach (DirectionRaster.directionEnum singleDirect in DirectionRaster.EightCompassDirections)
                 {
-                    upstreamPixels.Add(new Pixel(jx, jy));
-                    this._TraceUpstream(upstreamPixels, jx, jy);
+                    int jx, jy;
+
+                    if (this.DoesNeighborPointsToMe(pixel.FloorX, pixel.FloorY, singleDirect, out jx, out jy))
+                    {
+                        upstreamPixels.Add(new Pixel(jx, jy));
+                        pixelsToTrace.Push(new Pixel(jx, jy));
+                    }
                 }
             }
         }
@@ -840,5 +851,26 @@ namespace LANNOLOR.MHydro.CatchmentDelineation.Data
             return eightCompassDirectionPixels;
         }
         #endregion
+
+        /// <summary>
+        /// Only allows the collection of local minima, the list and pixels it holds, and the bit
+        /// mask to be read from the stream.
+        /// </summary>
+        private sealed class DirectionDataBinder : System.Runtime.Serialization.SerializationBinder
+        {
+            private static readonly Type[] m_allowedTypes = { typeof(Collection<Pixel>), typeof(List<Pixel>), typeof(Pixel), typeof(int[]) };
+
+            public override Type BindToType(string assemblyName, string typeName)
+            {
+                foreach (Type allowedType in m_allowedTypes)
+                {
+                    if (typeName == allowedType.FullName)
+                    {
+                        return allowedType;
+                    }
+                }
+                throw new System.Runtime.Serialization.SerializationException("Unexpected type in direction stream: " + typeName);
+            }
+        }
     }
 }

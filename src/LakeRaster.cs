@@ -926,24 +926,21 @@ namespace LANNOLOR.MHydro.CatchmentDelineation.Data
         private void _TraceToOutlet(int ix, int iy, out int ixOutlet, out int iyOutlet)
         {
             DirectionRaster.directionEnum dir = m_directionRaster.GetDirection(ix, iy);
-            if (DirectionRaster.EightCompassDirections.Contains(dir))
+            // The flat is followed in a loop, as it can be far longer than the call stack allows
+            while (DirectionRaster.EightCompassDirections.Contains(dir))
             {
                 int xPrim, yPrim;
                 DirectionRaster.GoInDirection(ix, iy, dir, out xPrim, out yPrim);
-                // Here is the recursive algorithm
-                if (m_elevationRaster.GetZValue(ix, iy) == m_elevationRaster.GetZValue(xPrim, yPrim))
+                if (m_elevationRaster.GetZValue(ix, iy) != m_elevationRaster.GetZValue(xPrim, yPrim))
                 {
-                    _TraceToOutlet(xPrim, yPrim, out ixOutlet, out iyOutlet);
-                    return;
+                    break;
                 }
-                ixOutlet = ix;
-                iyOutlet = iy;
+                ix = xPrim;
+                iy = yPrim;
+                dir = m_directionRaster.GetDirection(ix, iy);
             }
-            else
-            {
-                ixOutlet = ix;
-                iyOutlet = iy;
-            }
+            ixOutlet = ix;
+            iyOutlet = iy;
         }
 
         public bool IsOutlet(int ix, int iy)

@@ -107,5 +107,16 @@ namespace LANNOLOR.MHydro.CatchmentDelineation.Data.Tests
       Assert.Equal(2, shape.Polygons.Count);
       Assert.Equal(new[] { new double[] { 30, 10 }, new double[] { 30, 20 }, new double[] { 20, 20 }, new double[] { 20, 10 }, new double[] { 30, 10 } }, Ring(shape.Polygons[1]));
     }
+
+    [Fact]
+    public void AnOutlineTouchingItselfAtACornerIsTracedOnce()
+    {
+      CatchmentRaster catchments = ValleyCatchments();
+      // Cells around (2, 2) with a gap at (3, 3): the outline passes the corner (30, 30) twice.
+      foreach (int[] cell in new[] { new[] { 1, 1 }, new[] { 2, 1 }, new[] { 3, 1 }, new[] { 1, 2 }, new[] { 3, 2 }, new[] { 1, 3 }, new[] { 2, 3 } })
+        catchments.SetCatchmentNumber(5, cell[0], cell[1]);
+      WellKnownMultiPolygon shape = catchments.GetCatchmentShapeFromPixelInsideCatchment(2, 3);
+      Assert.Equal(17, Assert.Single(Assert.Single(shape.Polygons).LinearRings).Points.Count);
+    }
   }
 }

@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Runtime.Serialization;
+using System.Runtime.Serialization.Formatters.Binary;
 using Xunit;
 
 namespace LANNOLOR.MHydro.CatchmentDelineation.Data.Tests
@@ -75,7 +77,7 @@ namespace LANNOLOR.MHydro.CatchmentDelineation.Data.Tests
     }
 
     [Fact]
-    public void LoadingRejectsOtherFilesNewerVersionsAndAMissingEndMarker()
+    public void LoadingRejectsOtherFilesNewerVersionsAMissingEndMarkerAndOtherTypes()
     {
       string file = Path.Combine(m_folder, "bad.bin");
       Directory.CreateDirectory(m_folder);
@@ -90,6 +92,17 @@ namespace LANNOLOR.MHydro.CatchmentDelineation.Data.Tests
       bytes[bytes.Length - 4] = 0;
       File.WriteAllBytes(file, bytes);
       Assert.Throws<Exception>(() => new DelineationData(file));
+
+      // A direction grid holding another type after its 48-byte header is refused before that type is built.
+      DelineationData data = Grids.FromRows("1,2;3,4");
+      data.CreateDerivedRaster(DelineationData.DerivedRasterTypeEnum.DIRECTION);
+      MemoryStream stream = new MemoryStream();
+      data.DirectionRaster.WriteToStream(new BinaryWriter(stream));
+      stream.SetLength(48);
+      stream.Position = 48;
+      new BinaryFormatter().Serialize(stream, new System.Collections.ArrayList());
+      stream.Position = 0;
+      Assert.Throws<SerializationException>(() => new DirectionRaster(new BinaryReader(stream)));
     }
 
     [Fact]

@@ -83,6 +83,25 @@ namespace LANNOLOR.MHydro.CatchmentDelineation.Data.Tests
     }
 
     [Fact]
+    public void FillAndOutletFollowAFlowPathLongerThanTheCallStack()
+    {
+      // The middle row falls east over 100000 cells to a pit, between two higher rows.
+      int n = 100000, nx = n + 2;
+      float[] z = new float[nx * 3];
+      for (int ix = 0; ix < nx; ix++)
+      {
+        z[ix] = z[ix + 2 * nx] = n + 10;
+        z[ix + nx] = ix <= n ? n - ix : n + 10;
+      }
+      DelineationData data = new DelineationData(new ElevationRaster(new Point(0, 0), nx, 3, 10, 10, 0, -9999, z));
+      data.CreateDerivedRaster(DelineationData.DerivedRasterTypeEnum.LAKE, true);
+      Assert.Equal(n, data.ElevationRaster.GetZValue(n, 1));
+      int ixOutlet, iyOutlet;
+      data.LakeRaster.GetOutlet(n, 1, out ixOutlet, out iyOutlet);
+      Assert.Equal(new[] { 0, 1 }, new[] { ixOutlet, iyOutlet });
+    }
+
+    [Fact]
     public void VertexPointsFollowThePathThroughTheLake()
     {
       DelineationData data = Grids.FromRows(Grids.Valley);
