@@ -143,7 +143,7 @@ namespace LANNOLOR.MHydro.CatchmentDelineation.Data
         /// boundary cell with a lower or NODATA neighbour is reached. Every pixel of the returned
         /// lake then shares one outletPixel.
         /// </summary>
-        private Hashtable CreatsLakePixels(int ix, int iy, bool bRepairLake)
+        private Hashtable CreateLakePixels(int ix, int iy, bool bRepairLake)
         {
             #region Create Lake Pixels
             try
@@ -513,7 +513,7 @@ namespace LANNOLOR.MHydro.CatchmentDelineation.Data
             // set of local minimums
             #endregion
             Collection<Pixel> localMinCollection = m_directionRaster.LocalMinCollection;
-            int nLlakesStored = 0;
+            int nLakesStored = 0;
             // Tracking progress
             int countMax = localMinCollection.Count;
             int countIndex = 0;
@@ -526,10 +526,10 @@ namespace LANNOLOR.MHydro.CatchmentDelineation.Data
             // Progress is reported about every countMax/200 minima, and at least every one. For
             // example, 1000 minima gives a step of 5, with reports at 1, 6, 11 and so on, because
             // the test is (countIndex - 1) % 5 == 0; a step of 1 reports every minimum.
-            int noOfProgressLessThanNOndition = countMax/progressUpdate;
-            if (noOfProgressLessThanNOndition == 0)
+            int progressStep = countMax/progressUpdate;
+            if (progressStep == 0)
             {
-                noOfProgressLessThanNOndition = 1;
+                progressStep = 1;
             }
             int noOfLocalMinima = localMinCollection.Count;
             double noOfPixels = m_nx*m_ny;
@@ -549,12 +549,12 @@ namespace LANNOLOR.MHydro.CatchmentDelineation.Data
             foreach (Pixel pixel in localMinCollection)
             {
                 countIndex++;
-                if ((countIndex - 1)%noOfProgressLessThanNOndition == 0)
+                if ((countIndex - 1)%progressStep == 0)
                 {
                     ei = new DelineationEventInfo();
                     ei.ProgressBar_Message = String.Format("Preprocessing local depression no {0} of {1}", countIndex,
                                                            countMax);
-                    ei.ProgressBar_IncrementValue = noOfProgressLessThanNOndition;
+                    ei.ProgressBar_IncrementValue = progressStep;
                     OnPreProcess(ei);
 
                     if (ei.cancelOperation)
@@ -563,17 +563,17 @@ namespace LANNOLOR.MHydro.CatchmentDelineation.Data
                     }
                 }
 
-                // The simpel lake handling - CreatsLakePixels - doesn't handle
+                // The simpel lake handling - CreateLakePixels - doesn't handle
                 // "images" NODATA_value-values surrounded by real values at the borders of the data area 
                 // For now we simply exclude local minimum points with not full neighbors when defining lakes, but neighbor do have directions towards the lake
                 if ((m_elevationRaster.HasNeighborsInAllDirections(pixel.FloorX, pixel.FloorY)) &&
                     (!m_AllLakesPixelHash.Contains(pixel.FloorX + (pixel.FloorY*m_nx))))
                 {
-                    nLlakesStored++;
+                    nLakesStored++;
 
                     bool firstPixelInLake = true;
                     int outletcode = -1;
-                    Hashtable lake = CreatsLakePixels(pixel.FloorX, pixel.FloorY, false);
+                    Hashtable lake = CreateLakePixels(pixel.FloorX, pixel.FloorY, false);
 
                     // The FloorX and FloorY values of each lake pixel is used as hashtable indices 
                     // Is this index already pressent in the hashtable of all lake pixels ...
@@ -595,7 +595,7 @@ namespace LANNOLOR.MHydro.CatchmentDelineation.Data
                             firstPixelInLake = false;
                             Pixel outlet = lakepixel.outletPixel;
                             // The first pixel's outlet stands for the whole lake, since
-                            // CreatsLakePixels gives every pixel the same outlet. An empty lake
+                            // CreateLakePixels gives every pixel the same outlet. An empty lake
                             // leaves outletcode at -1.
                             outletcode = outlet.FloorX + (outlet.FloorY*m_nx);
                         }
@@ -894,11 +894,11 @@ namespace LANNOLOR.MHydro.CatchmentDelineation.Data
                 throw new Exception("Level of lake is undefined");
             }
             LakePixel lpixel = GetLakePixel(ix, iy);
-            Pixel outletcode = lpixel.outletPixel;
-            return m_elevationRaster.GetZValue(outletcode.FloorX, outletcode.FloorY);
+            Pixel outlet = lpixel.outletPixel;
+            return m_elevationRaster.GetZValue(outlet.FloorX, outlet.FloorY);
         }
 
-        // Always use GetOutlet - not Pixel.outletcode
+        // Always use GetOutlet - not LakePixel.outletPixel
         public void GetOutlet(int ix, int iy, out int ixOutlet, out int iyOutlet)
         {
             int index = ix + (iy*m_nx);
@@ -1240,9 +1240,9 @@ namespace LANNOLOR.MHydro.CatchmentDelineation.Data
                 {
                     throw new CanceledByUserException("Preprocessing canceled by user");
                 }
-                bool test1 = _MergeAdjacentLakesWithSameLakeLevel();
-                bool test2 = _RepairInvalidLakes();
-                changesInLakes = (test1 || test2);
+                bool anyLakeMerged = _MergeAdjacentLakesWithSameLakeLevel();
+                bool anyLakeInvalid = _RepairInvalidLakes();
+                changesInLakes = (anyLakeMerged || anyLakeInvalid);
             }
             
             // Continue postprocessing, thus set direction in lake area back to the outlet
@@ -1357,11 +1357,11 @@ namespace LANNOLOR.MHydro.CatchmentDelineation.Data
                             noOfInvalidLakes++;
                             bool isInvalid = true;
                             // The key is the outlet index, so lp is the outlet pixel, and its lake
-                            // is found again inside CreatsLakePixels.
+                            // is found again inside CreateLakePixels.
                             LakePixel lp = m_AllLakesPixelHash[key] as LakePixel;
                             bool firstPixelInLake = true;
                             int outletcode = -1;
-                            Hashtable lake = CreatsLakePixels(lp.FloorX, lp.FloorY, isInvalid);
+                            Hashtable lake = CreateLakePixels(lp.FloorX, lp.FloorY, isInvalid);
                             foreach (LakePixel lakepixel in lake.Values)
                             {
                                 int xx = lakepixel.FloorX;
