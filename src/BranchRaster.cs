@@ -71,14 +71,14 @@ namespace LANNOLOR.MHydro.CatchmentDelineation.Data
           continue;
         }
 
-        Pixel pixList = MapToPixel(pnt);
-        Pixel pixListPrev = MapToPixel(pntPrev);
+        Pixel pixel = MapToPixel(pnt);
+        Pixel pixelPrev = MapToPixel(pntPrev);
         // Segment stays in one grid column: flag every row between its two ends.
-        if (pixList.FloorX == pixListPrev.FloorX)
+        if (pixel.FloorX == pixelPrev.FloorX)
         {
-          int ix = pixList.FloorX;
-          int iymin = pixList.FloorY < pixListPrev.FloorY ? pixList.FloorY : pixListPrev.FloorY;
-          int iymax = pixList.FloorY > pixListPrev.FloorY ? pixList.FloorY : pixListPrev.FloorY;
+          int ix = pixel.FloorX;
+          int iymin = pixel.FloorY < pixelPrev.FloorY ? pixel.FloorY : pixelPrev.FloorY;
+          int iymax = pixel.FloorY > pixelPrev.FloorY ? pixel.FloorY : pixelPrev.FloorY;
           for (int iy = iymin; iy <= iymax; iy++)
           {
             if (IsInside(ix, iy))
@@ -93,19 +93,19 @@ namespace LANNOLOR.MHydro.CatchmentDelineation.Data
 
           double xs, ys, xe, ye;
           // Orders the ends so xs is the smaller x, making the column loop run upward.
-          if (pixList.ix > pixListPrev.ix)
+          if (pixel.ix > pixelPrev.ix)
           {
-            xs = pixListPrev.ix;
-            ys = pixListPrev.iy;
-            xe = pixList.ix;
-            ye = pixList.iy;
+            xs = pixelPrev.ix;
+            ys = pixelPrev.iy;
+            xe = pixel.ix;
+            ye = pixel.iy;
           }
           else
           {
-            xs = pixList.ix;
-            ys = pixList.iy;
-            xe = pixListPrev.ix;
-            ye = pixListPrev.iy;
+            xs = pixel.ix;
+            ys = pixel.iy;
+            xe = pixelPrev.ix;
+            ye = pixelPrev.iy;
           }
           // Small nudge so sampling at a cell edge floors into the cell to its right or above, not
           // the one before.
@@ -130,15 +130,15 @@ namespace LANNOLOR.MHydro.CatchmentDelineation.Data
           }
 
           double ymin, ymax;
-          if (pixList.FloorY > pixListPrev.FloorY)
+          if (pixel.FloorY > pixelPrev.FloorY)
           {
-            ymin = pixListPrev.FloorY;
-            ymax = pixList.FloorY;
+            ymin = pixelPrev.FloorY;
+            ymax = pixel.FloorY;
           }
           else
           {
-            ymin = pixList.FloorY;
-            ymax = pixListPrev.FloorY;
+            ymin = pixel.FloorY;
+            ymax = pixelPrev.FloorY;
           }
 
           // A second pass, one sample per row, catches cells the column pass misses on steep

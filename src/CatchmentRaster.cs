@@ -232,26 +232,26 @@ namespace LANNOLOR.MHydro.CatchmentDelineation.Data
                     double min_y = double.MaxValue;
                     double max_x = double.MinValue;
                     double max_y = double.MinValue;
-                    foreach (Point AAA in ringPoints)
+                    foreach (Point ringPoint in ringPoints)
                     {
-                        if (min_x > AAA.X)
+                        if (min_x > ringPoint.X)
                         {
-                            min_x = AAA.X;
+                            min_x = ringPoint.X;
                         }
 
-                        if (min_y > AAA.Y)
+                        if (min_y > ringPoint.Y)
                         {
-                            min_y = AAA.Y;
+                            min_y = ringPoint.Y;
                         }
 
-                        if (max_x < AAA.X)
+                        if (max_x < ringPoint.X)
                         {
-                            max_x = AAA.X;
+                            max_x = ringPoint.X;
                         }
 
-                        if (max_y < AAA.Y)
+                        if (max_y < ringPoint.Y)
                         {
-                            max_y = AAA.Y;
+                            max_y = ringPoint.Y;
                         }
                     }
 
@@ -598,27 +598,27 @@ namespace LANNOLOR.MHydro.CatchmentDelineation.Data
             }
 
             // Find and store eight corners 4-pixel in case the catchment outline should start in a hole
-            int nextHoleSeedPixelDirectlyNortWardX;
-            int nextHoleSeedPixelDirectlyNortWardY;
+            int southEastSeedPixelX;
+            int southEastSeedPixelY;
             // Looks at the cell to the south-east. If it is in the area while the cell directly
             // south is not, the two touch only at a corner, and the south-east cell may start
             // another outline, so it becomes a seed.
-            DirectionRaster.GoInDirection(pixelX, pixelY, DirectionRaster.directionEnum.SOUTHEAST, out nextHoleSeedPixelDirectlyNortWardX, out nextHoleSeedPixelDirectlyNortWardY);
+            DirectionRaster.GoInDirection(pixelX, pixelY, DirectionRaster.directionEnum.SOUTHEAST, out southEastSeedPixelX, out southEastSeedPixelY);
 
-            if (IsInside(nextHoleSeedPixelDirectlyNortWardX, nextHoleSeedPixelDirectlyNortWardY) && GetCatchmentNumber(nextHoleSeedPixelDirectlyNortWardX, nextHoleSeedPixelDirectlyNortWardY) == catchmentIndx_IndexOneBased)
+            if (IsInside(southEastSeedPixelX, southEastSeedPixelY) && GetCatchmentNumber(southEastSeedPixelX, southEastSeedPixelY) == catchmentIndx_IndexOneBased)
             {
-                int notUsedX;
-                int notUsedY;
-                DirectionRaster.GoInDirection(pixelX, pixelY, DirectionRaster.directionEnum.SOUTH, out notUsedX, out notUsedY);
+                int southX;
+                int southY;
+                DirectionRaster.GoInDirection(pixelX, pixelY, DirectionRaster.directionEnum.SOUTH, out southX, out southY);
 
-                if (IsInside(notUsedX, notUsedY) && GetCatchmentNumber(notUsedX, notUsedY) != catchmentIndx_IndexOneBased)
+                if (IsInside(southX, southY) && GetCatchmentNumber(southX, southY) != catchmentIndx_IndexOneBased)
                 {
-                    Pixel nextHoleSeedPixelDirectlyNortWard = new Pixel(nextHoleSeedPixelDirectlyNortWardX, nextHoleSeedPixelDirectlyNortWardY);
-                    int hashKey = nextHoleSeedPixelDirectlyNortWard.FloorX + nextHoleSeedPixelDirectlyNortWard.FloorY * m_nx;
+                    Pixel southEastSeedPixel = new Pixel(southEastSeedPixelX, southEastSeedPixelY);
+                    int hashKey = southEastSeedPixel.FloorX + southEastSeedPixel.FloorY * m_nx;
 
                     if (!usedPixels.Contains(hashKey))
                     {
-                        seedPixels.Push(nextHoleSeedPixelDirectlyNortWard);
+                        seedPixels.Push(southEastSeedPixel);
                     }
                 }
             }

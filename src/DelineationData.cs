@@ -160,8 +160,8 @@ namespace LANNOLOR.MHydro.CatchmentDelineation.Data
                 if (dataExists)
                     this._lakeRaster = new LakeRaster(this._elevationRaster, this._directionRaster, reader);
 
-                int optionalEnd = reader.ReadInt32();
-                if (optionalEnd != 0xDFE2)
+                int endMarker = reader.ReadInt32();
+                if (endMarker != 0xDFE2)
                     throw new Exception("Loading of preprocessed delineation data failed");
 
                 //Create a) Branch raster and b) Catchment raster
