@@ -151,7 +151,7 @@ namespace LANNOLOR.MHydro.CatchmentDelineation.Data
             int iy0 = (int)Math.Floor(yt);
             if (IsInside(ix0, iy0))
             {
-              int ixy = ix0 + iy0 * (int)m_nx;
+              int ixy = ix0 + iy0 * m_nx;
               m_arrIsBranch[ixy] = flag;
             }
           }

@@ -96,7 +96,7 @@ namespace LANNOLOR.MHydro.CatchmentDelineation.Data
 
                 // End marker; loading rejects the file if this value is not found after the lake
                 // grid.
-                writer.Write((int)0xDFE2);
+                writer.Write(0xDFE2);
             }
         }
 

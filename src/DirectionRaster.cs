@@ -492,7 +492,7 @@ namespace LANNOLOR.MHydro.CatchmentDelineation.Data
             {
                 int ix = icenter % m_nx;
                 int iy = icenter / m_nx;
-                bool isProcessed = this.GetDirection(ix, iy) != directionEnum.NONE; ;
+                bool isProcessed = this.GetDirection(ix, iy) != directionEnum.NONE;
                 if (!isProcessed)
                 {
                     this._SetDirection(ix, iy, icenter, possibleOutlets[icenter]);
@@ -510,7 +510,7 @@ namespace LANNOLOR.MHydro.CatchmentDelineation.Data
             {
                 int ix = icenter % m_nx;
                 int iy = icenter / m_nx;
-                bool isProcessed = this.GetDirection(ix, iy) != directionEnum.NONE; ;
+                bool isProcessed = this.GetDirection(ix, iy) != directionEnum.NONE;
                 if (!isProcessed)
                 {
                     this._SetDirection(ix, iy, icenter, directionEnum.LOCALMIN);

@@ -534,7 +534,7 @@ namespace LANNOLOR.MHydro.CatchmentDelineation.Data
             int noOfLocalMinima = localMinCollection.Count;
             double noOfPixels = m_nx*m_ny;
             double badConditionLimit = 30.0;
-            double percentageLocalMinima = ((double) noOfLocalMinima/noOfPixels)*100.0;
+            double percentageLocalMinima = (noOfLocalMinima/noOfPixels)*100.0;
             // The warning is shown only for grids of more than 100000 cells where more than 30 %
             // of the cells are minima. For example, 400000 cells with 130000 minima gives 32.5 %.
             if (percentageLocalMinima > badConditionLimit && noOfPixels > 100000.0)
@@ -1262,7 +1262,6 @@ namespace LANNOLOR.MHydro.CatchmentDelineation.Data
         // ********************************************************************************************************************
         private bool _MergeAdjacentLakesWithSameLakeLevel()
         {
-            int count = 0;
             int noOfImpossibleMerges = 0;
             bool atLeastOneLakeHasBeenMerged = false; 
             List<int> keys=new List<int>(m_LakesHash.Keys.Count);
@@ -1272,7 +1271,6 @@ namespace LANNOLOR.MHydro.CatchmentDelineation.Data
             }
             foreach (int oldkey in keys)
             {
-                count++;
                 #region 
                 if (m_LakesHash.Contains(oldkey))
                 {
@@ -1337,7 +1335,6 @@ namespace LANNOLOR.MHydro.CatchmentDelineation.Data
             // Note: _MergeAdjacentLakesWithSameLakeLevel should be run before this function is
             try
             {
-                int count = 0;
                 int noOfInvalidLakes = 0;
                 int noOfImpossibleMerges = 0;
                 List<int> keys=new List<int>(m_LakesHash.Keys.Count);
@@ -1347,7 +1344,6 @@ namespace LANNOLOR.MHydro.CatchmentDelineation.Data
                 }
                 foreach (int key in keys)
                 {
-                    count++;
                     if (m_LakesHash.Contains(key))
                     {
                         Hashtable lakeValid = m_LakesHash[key] as Hashtable;
@@ -1516,14 +1512,11 @@ namespace LANNOLOR.MHydro.CatchmentDelineation.Data
         public List<Pixel> OutletOfInvalidLakes_DEBUG()
         {
             // Test if any of the lakes are invalid, the lakes are in the list of lakes
-            int count = 0;
             List<Pixel> pixelList = new List<Pixel>();
             foreach (DictionaryEntry de in m_LakesHash)
             {
                 Hashtable lake = de.Value as Hashtable;
                 int index = (int) de.Key;
-                count++;
-                LakePixel temp = m_AllLakesPixelHash[index] as LakePixel;
                 bool isValid = _ValidateLake(lake);
                 if (!isValid)
                 {
