@@ -1407,7 +1407,7 @@ namespace LANNOLOR.MHydro.CatchmentDelineation.Data
         {
             try
             {
-                // 4. Find all boundary pixels around this lake, on or below lowest lake level
+                // Find all boundary pixels around this lake, on or below lowest lake level
                 Hashtable traversed = new Hashtable(50);
                 Pixel outlet = null;
                 foreach (LakePixel lp in lake.Values)
